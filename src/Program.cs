@@ -15,6 +15,12 @@ namespace LaGame
 {
     static class Program
     {
+        static void Main()
+        {
+            load_ini( "LA.ini" );
+            new Thread( threadAutoUpdate ).Start();
+        }
+
         public static void load_ini( string fileName )
         {
             try {
