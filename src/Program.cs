@@ -132,12 +132,12 @@ namespace LaGame
                     int build = int.Parse(dsp[1]);
 
                     WebClient wc = new WebClient();
-                    String result = wc.DownloadString("http://www.updates.example/liveanimation/LatestVersion.php?Q=Start");
+                    String result = wc.DownloadString("https://www.updates.example/liveanimation/LatestVersion.php?Q=Start");
                     int newBuild = int.Parse(result);
                     if (build < newBuild) {
                         if (MessageBox.Show("新しいバージョンのＬＡがあります。更新しますか？", "バージョンアップデート", MessageBoxButtons.YesNo) == DialogResult.Yes) {
                             string fileName = "System/AutoUpdate.zip";
-                            wc.DownloadFile("http://www.updates.example/liveanimation/package/AutoUpdate.zip", fileName);
+                            wc.DownloadFile("https://www.updates.example/liveanimation/package/AutoUpdate.zip", fileName);
                             using (ZipFile zip1 = ZipFile.Read(fileName)) {
                                 for (int i = 0; i < zip1.Count; i++) {
                                     var entry = zip1[i];
@@ -147,6 +147,8 @@ namespace LaGame
                                         entry.Extract("System/", ExtractExistingFileAction.OverwriteSilently);
                                     }
                                     catch (Exception) {
+                                        // 展開できないファイルがあれば更新プログラムを起動しない
+                                        throw;
                                     }
                                 }
                             }

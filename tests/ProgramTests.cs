@@ -71,19 +71,21 @@ namespace LaGame
         {
             int port = FreePort();
             string stub = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/update_server.py" );
-            ProcessStartInfo info = new ProcessStartInfo( "python3", "\"" + stub + "\" " + port + " 100" );
+            string trust = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() );
+            ProcessStartInfo info = new ProcessStartInfo( "python3", "\"" + stub + "\" " + port + " 100 \"" + trust + "\"" );
             info.UseShellExecute = false;
             info.RedirectStandardError = true;
             using ( Process server = Process.Start( info ) ) {
                 string dir;
                 try {
                     WaitForPort( port );
-                    dir = RunProgram( port );
+                    dir = RunProgram( port, trust );
                 }
                 finally {
                     server.Kill();
                 }
                 string requests = server.StandardError.ReadToEnd();
+                Assert.Contains( "CONNECT www.updates.example:443", requests );
                 Assert.Contains( "LatestVersion.php", requests );
                 Assert.DoesNotContain( "AutoUpdate.zip", requests );
                 Assert.Empty( Directory.GetFileSystemEntries( Path.Combine( dir, "System" ) ) );
@@ -94,12 +96,12 @@ namespace LaGame
         [Fact]
         public void UpdateCheckFailureGoesToErrorLog()
         {
-            string dir = RunProgram( FreePort() );
+            string dir = RunProgram( FreePort(), "" );
             Assert.Contains( "WebException", File.ReadAllText( Path.Combine( dir, "ErrorLog.txt" ) ) );
         }
 
         // 利用者と同じく、専用のフォルダで mono Program.exe を起動する
-        static string RunProgram( int port )
+        static string RunProgram( int port, string trust )
         {
             string dir = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() );
             Directory.CreateDirectory( Path.Combine( dir, "System" ) );
@@ -111,6 +113,7 @@ namespace LaGame
             info.UseShellExecute = false;
             info.WorkingDirectory = dir;
             info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = trust;
             using ( Process program = Process.Start( info ) ) {
                 Assert.True( program.WaitForExit( 60000 ) );
             }
