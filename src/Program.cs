@@ -128,7 +128,6 @@ namespace LaGame
             if (LaApplication.IniSetting.AutoUpdate) {
                 try {
                     string[] dsp = Regex.Split(AssemblyDescription, @",");
-                    string ver = dsp[0];
                     int build = int.Parse(dsp[1]);
 
                     WebClient wc = new WebClient();
